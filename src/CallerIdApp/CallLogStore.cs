@@ -22,6 +22,7 @@ namespace CallerIdApp
         private readonly object _stateLock = new object(); // guards _records/_nextId
         private readonly object _ioLock = new object();    // serializes actual disk writes
         private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();
+        private Task _lastWrite = Task.CompletedTask;
 
         public CallLogStore(string filePath)
         {
@@ -102,9 +103,9 @@ namespace CallerIdApp
         private void SaveAsync()
         {
             string content = Serialize();
-            // Tasks can finish out of order, so a snapshot written later may be older than one
-            // already on disk. _ioLock only stops two writes from overlapping.
-            Task.Run(() => WriteToDisk(content));
+            // Each write follows the one before it, so the snapshots reach the disk in the order
+            // in which they were taken.
+            _lastWrite = _lastWrite.ContinueWith(t => WriteToDisk(content), TaskScheduler.Default);
         }
 
         private void SaveSync()
