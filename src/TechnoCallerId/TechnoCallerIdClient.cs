@@ -97,12 +97,12 @@ namespace TechnoCallerId
                                 && LineStatus[i, j].Incomming == false
                                 && (int)(DateTime.UtcNow - LineStatus[i, j].OutgoingDeadlineUtc).TotalSeconds == 3)
                             {
-                                // The break leaves only the inner loop, so at most one line per
-                                // device is checked in a tick.
-                                if (LineStatus[i, j].CallStarted) break;
+                                // A line already started is skipped, so the device's other
+                                // lines are still checked in the same tick.
+                                if (LineStatus[i, j].CallStarted) continue;
                                 LineStatus[i, j].CallStarted = true;
                                 Raise(OnCallStart, i + 1, j + 1, LineStatus[i, j].PhoneNumber ?? "", false);
-                                break;
+                                continue;
                             }
                         }
                     }
@@ -148,10 +148,11 @@ namespace TechnoCallerId
                     case 3: // HANG UP
                         short TimeSec1 = -1;
                         Native.GetHockOn(ref DeviceIndex, ref LineIndex, ref TimeSec1);
-                        // A hang-up on a line that never rang or started is dropped, so OnCallEnd
-                        // is never raised for idle lines. Reset afterwards clears the number for
-                        // the next call.
-                        if (!LineStatus[DeviceIndex - 1, LineIndex - 1].CallStarted && !LineStatus[DeviceIndex - 1, LineIndex - 1].IsRinging) continue;
+                        // A hang-up on a line that never rang or started raises nothing, so OnCallEnd
+                        // is never raised for idle lines, but it still resets the line, so a dial
+                        // hung up before its call start neither starts later nor leaves its digits.
+                        // Reset afterwards clears the number for the next call.
+                        if (!LineStatus[DeviceIndex - 1, LineIndex - 1].CallStarted && !LineStatus[DeviceIndex - 1, LineIndex - 1].IsRinging) { LineStatus[DeviceIndex - 1, LineIndex - 1].Reset(); continue; }
                         Raise(OnCallEnd, DeviceIndex, LineIndex, LineStatus[DeviceIndex - 1, LineIndex - 1].PhoneNumber, LineStatus[DeviceIndex - 1, LineIndex - 1].Incomming);
                         LineStatus[DeviceIndex - 1, LineIndex - 1].Reset();
                         break;

@@ -64,7 +64,8 @@ namespace CallerIdApp.Tests
             {
                 client.OnCallStart += (device, line, number, incoming) => started.Add(device + "/" + line + " " + number + " " + incoming);
                 client.OnCallEnd += (device, line, number, incoming) => ended.Add(device + "/" + line + " " + number + " " + incoming);
-                _device.Append("5 1 3 0", "5 1 3 21", "5 1 3 555");
+                // A dial hung up within three seconds starts no call and leaves no digits.
+                _device.Append("5 1 3 999", "3 1 3 0", "5 1 3 0", "5 1 3 21", "5 1 3 555");
                 client.Start();
                 Assert.False(Device.PumpUntil(() => started.Any(), 2500));
                 Assert.True(Device.PumpUntil(() => started.Any(), 3000));
