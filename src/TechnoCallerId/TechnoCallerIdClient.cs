@@ -148,12 +148,11 @@ namespace TechnoCallerId
                     case 3: // HANG UP
                         short TimeSec1 = -1;
                         Native.GetHockOn(ref DeviceIndex, ref LineIndex, ref TimeSec1);
-                        // A hang-up on a line that never rang or started raises nothing, so OnCallEnd
-                        // is never raised for idle lines, but it still resets the line, so a dial
-                        // hung up before its call start neither starts later nor leaves its digits.
-                        // Reset afterwards clears the number for the next call.
-                        if (!LineStatus[DeviceIndex - 1, LineIndex - 1].CallStarted && !LineStatus[DeviceIndex - 1, LineIndex - 1].IsRinging) { LineStatus[DeviceIndex - 1, LineIndex - 1].Reset(); continue; }
-                        Raise(OnCallEnd, DeviceIndex, LineIndex, LineStatus[DeviceIndex - 1, LineIndex - 1].PhoneNumber, LineStatus[DeviceIndex - 1, LineIndex - 1].Incomming);
+                        // A hang-up on a line that never rang or started raises no OnCallEnd, so
+                        // idle lines stay quiet. Every hang-up resets the line, so a dial hung up
+                        // before its call start neither starts later nor leaves its digits.
+                        if (LineStatus[DeviceIndex - 1, LineIndex - 1].CallStarted || LineStatus[DeviceIndex - 1, LineIndex - 1].IsRinging)
+                            Raise(OnCallEnd, DeviceIndex, LineIndex, LineStatus[DeviceIndex - 1, LineIndex - 1].PhoneNumber, LineStatus[DeviceIndex - 1, LineIndex - 1].Incomming);
                         LineStatus[DeviceIndex - 1, LineIndex - 1].Reset();
                         break;
 
