@@ -160,7 +160,7 @@ namespace CallerIdApp.Tests
                 store.MarkEnded(1, 1);
                 logs.Add(store.FilePath);
             }
-            Assert.True(Device.PumpUntil(() => logs.All(path => Device.ReadCalls(path)?.Single().Status == "Ended"), 2000));
+            Assert.True(Device.PumpUntil(() => logs.All(path => Device.ReadCalls(path)?.SingleOrDefault()?.Status == "Ended"), 2000));
         }
     }
 }
