@@ -95,7 +95,7 @@ namespace TechnoCallerId
                         {
                             if (LineStatus[i, j].IsDialing
                                 && LineStatus[i, j].Incomming == false
-                                && (int)(DateTime.UtcNow - LineStatus[i, j].OutgoingDeadlineUtc).TotalSeconds == 3)
+                                && (int)(DateTime.UtcNow - LineStatus[i, j].LastDialUtc).TotalSeconds == 3)
                             {
                                 // A line already started is skipped, so the device's other
                                 // lines are still checked in the same tick.
@@ -171,7 +171,7 @@ namespace TechnoCallerId
                         Native.GetDialNumber(ref DeviceIndex, ref LineIndex, DialNumberByte);
                         LineStatus[DeviceIndex - 1, LineIndex - 1].Incomming = false;
                         LineStatus[DeviceIndex - 1, LineIndex - 1].IsDialing = true;
-                        LineStatus[DeviceIndex - 1, LineIndex - 1].OutgoingDeadlineUtc = DateTime.UtcNow;
+                        LineStatus[DeviceIndex - 1, LineIndex - 1].LastDialUtc = DateTime.UtcNow;
                         // Dial events may arrive digit by digit, so the number is appended rather
                         // than replaced. Each digit also pushes the 3-second start window forward.
                         LineStatus[DeviceIndex - 1, LineIndex - 1].PhoneNumber += CleanAnsi(Encoding.Default.GetString(DialNumberByte)).Trim();
@@ -184,7 +184,7 @@ namespace TechnoCallerId
                         // This marks the line incoming but leaves IsDialing set. Because the
                         // outgoing check requires Incomming == false, it suppresses the timed
                         // OnCallStart for the line.
-                        LineStatus[DeviceIndex - 1, LineIndex - 1].OutgoingDeadlineUtc = DateTime.UtcNow;
+                        LineStatus[DeviceIndex - 1, LineIndex - 1].LastDialUtc = DateTime.UtcNow;
                         break;
 
                     case 7: // LINE DISCONNECT
@@ -255,7 +255,7 @@ namespace TechnoCallerId
             public bool CallStarted;
             public bool CallEnded;
 
-            public DateTime OutgoingDeadlineUtc;
+            public DateTime LastDialUtc;
             public void Reset()
             {
                 Incomming = false;
@@ -265,7 +265,7 @@ namespace TechnoCallerId
                 IsDialing = false;
                 CallStarted = false;
                 CallEnded = false;
-                OutgoingDeadlineUtc = DateTime.MinValue;
+                LastDialUtc = DateTime.MinValue;
             }
         }
 
