@@ -115,7 +115,7 @@ namespace TechnoCallerId
 
                 switch (EventId)
                 {
-                    case 1: // ANWSER
+                    case 1: // ANSWER
                         Native.GetAnswer(ref DeviceIndex, ref LineIndex);
                         // Answers are reported only for a line that is ringing, and only once.
                         // Case 4 (hook off) follows the same path, so whichever arrives first
