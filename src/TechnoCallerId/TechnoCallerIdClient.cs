@@ -215,15 +215,6 @@ namespace TechnoCallerId
                         Raise(OnLineConnected, DeviceIndex, LineIndex);
                         break;
 
-                    case 11:
-                    case 12:
-                    case 13:
-                    case 14:
-                    case 15:
-                    case 16:
-                    case 17:
-                    case 18:
-                    case 19:
                     default: break;
                 }
             }
