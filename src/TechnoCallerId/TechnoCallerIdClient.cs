@@ -102,7 +102,6 @@ namespace TechnoCallerId
                                 if (LineStatus[i, j].CallStarted) continue;
                                 LineStatus[i, j].CallStarted = true;
                                 Raise(OnCallStart, i + 1, j + 1, LineStatus[i, j].PhoneNumber ?? "", false);
-                                continue;
                             }
                         }
                     }
